@@ -113,6 +113,13 @@ sealed class TarkovWindow : IDisposable
     /// </summary>
     bool updatingRows, closing;
 
+    [STAThread]
+    static void Main()
+    {
+        using var tarkov = new TarkovWindow();
+        new Application().Run(tarkov.Window);
+    }
+
     public TarkovWindow()
     {
         // The resource is required and the null-forgiving operator assumes it exists; the icon
@@ -690,4 +697,33 @@ sealed class TarkovWindow : IDisposable
     }
 
     [DllImport("dwmapi.dll")] private static extern int DwmSetWindowAttribute(nint hwnd, int attribute, ref int value, int size);
+}
+
+enum Section { Quests, Items, Market }
+
+/// <summary>
+/// One history entry; routes are compared by reference.
+/// </summary>
+sealed class Route
+{
+    public Section Section { get; init; }
+    public required string Mode { get; init; }
+    public Entry? Entry { get; init; }
+    public Uri? Wiki { get; init; }
+}
+
+/// <summary>
+/// One row of the Results list; wiki search hits have no Entry.
+/// </summary>
+sealed class Row
+{
+    public Entry? Entry { get; init; }
+    public required string Name { get; init; }
+    public required string Detail { get; init; }
+}
+
+sealed class CatalogCache
+{
+    public required List<Entry> Entries { get; init; }
+    public DateTime Fetched { get; init; }
 }
