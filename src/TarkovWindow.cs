@@ -158,6 +158,9 @@ sealed class TarkovWindow : IDisposable
         typing.Tick += (_, _) => { typing.Stop(); ApplyFilter(); };
         results.SelectionChanged += (_, _) => { if (!updatingRows && results.SelectedItem != null) OpenRow((Row)results.SelectedItem); };
         scroll.ScrollChanged += (_, _) => LoadVisibleImages();
+        // The reader's own scroll viewer takes every wheel turn without moving, so plain turns go to
+        // the outer viewer that scrolls the page; Ctrl with the wheel still zooms the reader.
+        reader.PreviewMouseWheel += (_, e) => { if (Keyboard.Modifiers == ModifierKeys.None) { scroll.ScrollToVerticalOffset(scroll.VerticalOffset - e.Delta); e.Handled = true; } };
         // Disables both history buttons until the first navigation.
         UpdateHistory();
     }
