@@ -240,17 +240,17 @@ namespace PrivoVex
                 group.Rows.Add(tableRow);
                 int column = 0;
                 for (int i = 0; i < cells.Length; i++) {
-                    var node2 = cells[i];
+                    var htmlCell = cells[i];
                     // Each cell takes its colspan but leaves at least one column for every cell
                     // after it, and the last cell fills whatever remains. Example with 4 columns
                     // and cells [colspan 2, plain]: the first gets min(2, 4-0-1)=2 and the last
                     // gets 4-2=2.
-                    int span = Math.Min(PositiveInt(node2, "colspan", 1), columns - column - (cells.Length - i - 1));
+                    int span = Math.Min(PositiveInt(htmlCell, "colspan", 1), columns - column - (cells.Length - i - 1));
                     if (i == cells.Length - 1) span = columns - column;
                     column += span;
-                    var cell = new TableCell { ColumnSpan = span, Padding = new Thickness(8, 4, 8, 4), Background = Brush(node2.Name == "th" ? "#2A243A" : "#1F1F2B"), FontWeight = node2.Name == "th" ? FontWeights.SemiBold : FontWeights.Normal };
+                    var cell = new TableCell { ColumnSpan = span, Padding = new Thickness(8, 4, 8, 4), Background = Brush(htmlCell.Name == "th" ? "#2A243A" : "#1F1F2B"), FontWeight = htmlCell.Name == "th" ? FontWeights.SemiBold : FontWeights.Normal };
                     // Cell content renders as blocks, so lists and tables inside cells recurse.
-                    Blocks(cell.Blocks, node2.ChildNodes);
+                    Blocks(cell.Blocks, htmlCell.ChildNodes);
                     tableRow.Cells.Add(cell);
                 }
             }

@@ -70,9 +70,9 @@ namespace PrivoVex {
             var language = new Dictionary<string, string>(StringComparer.Ordinal);
             using (var json = OpenJson(localeBytes)) {
                 var root = JObject.Load(json);
-                var catalog = root["data"] as JObject;
-                if (catalog == null) { throw new InvalidDataException("Tarkov.dev locale schema"); }
-                foreach (var text in catalog) {
+                var table = root["data"] as JObject;
+                if (table == null) { throw new InvalidDataException("Tarkov.dev locale schema"); }
+                foreach (var text in table) {
                     if (text.Value.Type == JTokenType.String) { language[text.Key] = (string)text.Value; }
                 }
             }

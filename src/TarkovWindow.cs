@@ -289,9 +289,9 @@ sealed class TarkovWindow : IDisposable
     /// </summary>
     static int Rank(Entry entry, string query)
     {
-        var name = Entry.Normalize(entry.Name); var alias = Entry.Normalize(entry.ShortName);
-        if (name == query || alias == query) return 3;
-        if (name.StartsWith(query, StringComparison.Ordinal) || alias.StartsWith(query, StringComparison.Ordinal)) return 2;
+        var name = Entry.Normalize(entry.Name); var shortName = Entry.Normalize(entry.ShortName);
+        if (name == query || shortName == query) return 3;
+        if (name.StartsWith(query, StringComparison.Ordinal) || shortName.StartsWith(query, StringComparison.Ordinal)) return 2;
         return entry.SearchText.Contains(query) ? 1 : 0;
     }
 
@@ -299,10 +299,10 @@ sealed class TarkovWindow : IDisposable
     /// Market rows show the last price or why there is none, quest rows the trader label, and item
     /// rows the short name or a generic item word.
     /// </summary>
-    string RowDetail(Entry row) => section == Section.Market
-        ? (row.NoFlea ? "Запрещён на барахолке" : row.Last is > 0 ? Money(row.Last) : "Нет данных о цене")
-        : section == Section.Quests ? (row.Trader != null && Traders.TryGetValue(row.Trader, out var name) ? name : "Квест")
-        : row.ShortName != "" ? row.ShortName : "Предмет";
+    string RowDetail(Entry entry) => section == Section.Market
+        ? (entry.NoFlea ? "Запрещён на барахолке" : entry.Last is > 0 ? Money(entry.Last) : "Нет данных о цене")
+        : section == Section.Quests ? (entry.Trader != null && Traders.TryGetValue(entry.Trader, out var name) ? name : "Квест")
+        : entry.ShortName != "" ? entry.ShortName : "Предмет";
 
     void SetRows(List<Row> rows, string? selectId)
     {
@@ -434,12 +434,12 @@ sealed class TarkovWindow : IDisposable
             if (token.IsCancellationRequested || closing) return;
             if (page == null) { loading.Inlines.Clear(); loading.Inlines.Add("Статья по этому названию не найдена. Попробуйте поиск по всей вики."); return; }
 
-            var doc2 = NewDocument();
-            doc2.Blocks.Add(ArticleView.Heading(page.Title, 33));
+            var articleDoc = NewDocument();
+            articleDoc.Blocks.Add(ArticleView.Heading(page.Title, 33));
             if (!page.Original.AbsolutePath.StartsWith("/ru/wiki/", StringComparison.Ordinal))
-                doc2.Blocks.Add(Note("Русская статья отсутствует. Открыта английская версия."));
-            if (route.Entry != null && route.Section == Section.Items) AddItemFacts(doc2, route.Entry);
-            var view = new ArticleView(page, Follow, route.Entry?.ImageUrl); view.AddTo(doc2); article = view; Display(doc2);
+                articleDoc.Blocks.Add(Note("Русская статья отсутствует. Открыта английская версия."));
+            if (route.Entry != null && route.Section == Section.Items) AddItemFacts(articleDoc, route.Entry);
+            var view = new ArticleView(page, Follow, route.Entry?.ImageUrl); view.AddTo(articleDoc); article = view; Display(articleDoc);
             SetOriginal(page.Original); path.Text = SectionName(route.Section) + "  /  " + page.Title;
             status.Text = "Escape from Tarkov Wiki · Fandom";
             // Runs at Loaded priority, after layout, so anchor positions and image bounds are
