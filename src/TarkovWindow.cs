@@ -464,7 +464,7 @@ sealed class TarkovWindow : IDisposable
         {
             doc.Blocks.Add(new Paragraph(new Run("Найдите квест по названию. Откройте статью, чтобы посмотреть цели, условия и прохождение.")));
             var p = new Paragraph { Margin = new Thickness(0, 16, 0, 0) };
-            p.Inlines.Add(ArticleView.Link("Открыть главную русской вики →", Sources.WikiUrl("Escape_from_Tarkov_Wiki", true), Follow, ArticleView.Accent));
+            p.Inlines.Add(ArticleView.Link("Открыть главную русской вики →", Sources.WikiUrl(Sources.WikiHome, true), Follow, ArticleView.Accent));
             doc.Blocks.Add(p);
         }
         else if (route.Section == Section.Items) doc.Blocks.Add(new Paragraph(new Run("Введите название или сокращение предмета, чтобы открыть его характеристики и статью в вики.")));
