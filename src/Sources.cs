@@ -195,7 +195,7 @@ namespace PrivoVex {
                 WikiPage localized = await Article(title, true, token).ConfigureAwait(false);
                 if (localized != null) { return localized; }
             }
-            return slug == null ? null : await Article(slug, false, token).ConfigureAwait(false);
+            return await Article(slug, false, token).ConfigureAwait(false);
         }
 
         public async Task<WikiPage> Article(string title, bool russian, CancellationToken token)
@@ -273,7 +273,7 @@ namespace PrivoVex {
                         // does not follow.
                         response.EnsureSuccessStatusCode();
                         long? length = response.Content.Headers.ContentLength;
-                        if (length > limit && length != null) { throw new InvalidDataException("Response too large"); }
+                        if (length > limit) { throw new InvalidDataException("Response too large"); }
                         // Disposing the stream on cancellation ends a read that is waiting on the
                         // network, rather than letting it block until data arrives.
                         using (var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
